@@ -388,4 +388,66 @@ namespace ClosingLantern {
             using (Gate()) { byte[] unused; if (ReadDocument(clientId, id, false, out unused) == null) throw new FileNotFoundException("Document unavailable."); File.Delete(DocumentPath(id)); }
         }
     }
+    /// <summary>
+    /// The main window: a WebView2 page owns the workspace and calls the vault by web messages.
+    /// Each request {id, op, ...} is answered with {id, value}, or {id, error} holding the message
+    /// of the exception it threw.
+    /// </summary>
+    sealed class DesktopWindow : Form {
+        const string Formats = "PDF, PNG or JPEG|*.pdf;*.png;*.jpg;*.jpeg";
+        readonly string dataDirectory;
+        readonly WebView2 web;
+        // A 20 MiB document comes back as about 27 MB of Base64, past the default 2 MB limit.
+        readonly JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
+        Vault vault;
+        internal DesktopWindow(string dataDirectory) {
+            this.dataDirectory = dataDirectory;
+            Text = "Closing Lantern " + Program.Version; Width = 1100; Height = 750;
+            // The default user data folder lies beside the exe, which is not writable under Program Files.
+            web = new WebView2 { Dock = DockStyle.Fill, CreationProperties = new CoreWebView2CreationProperties { UserDataFolder = Path.Combine(dataDirectory, "WebView2") } };
+            Controls.Add(web);
+            Load += async (sender, e) => {
+                await web.EnsureCoreWebView2Async();
+                // Import and export open modal dialogs, so the work runs after the event returns.
+                web.CoreWebView2.WebMessageReceived += (source, message) => { string request = message.WebMessageAsJson; BeginInvoke((Action)(() => Answer(request))); };
+                using (StreamReader page = new StreamReader(Assembly.GetExecutingAssembly().GetManifestResourceStream("ClosingLantern.src.index.html")))
+                    web.CoreWebView2.NavigateToString(page.ReadToEnd());
+            };
+        }
+        void Answer(string message) {
+            object id = null, reply;
+            try {
+                Dictionary<string, object> request = (Dictionary<string, object>)json.DeserializeObject(message);
+                request.TryGetValue("id", out id);
+                reply = new { id, value = Run(request) };
+            } catch (Exception error) { reply = new { id, error = error.Message }; }
+            web.CoreWebView2.PostWebMessageAsJson(json.Serialize(reply));
+        }
+        object Run(Dictionary<string, object> request) {
+            Func<string, string> arg = name => { object value; request.TryGetValue(name, out value); return value as string; };
+            string client = arg("client"), doc = arg("doc");
+            switch (arg("op")) {
+                case "open": {
+                    string profile = arg("profile"); Vault opened = new Vault(dataDirectory, profile);
+                    // Pending reads Recovered from the last read, so it must follow Load.
+                    string state = opened.Load(); bool recovered = WorkspaceRecovery.Pending(dataDirectory, profile, opened);
+                    vault = opened; return new { state, recovered };
+                }
+                case "save": vault.Save(arg("state")); return null;
+                case "finish": WorkspaceRecovery.Finish(dataDirectory, vault); return null;
+                case "list": return vault.ListDocuments(client);
+                case "inventory": return vault.Inventory();
+                case "import":
+                    using (OpenFileDialog dialog = new OpenFileDialog { Filter = Formats })
+                        return dialog.ShowDialog(this) == DialogResult.OK ? vault.Import(client, dialog.FileName) : null;
+                case "read": return vault.ProtectedRead(client, doc);
+                case "export":
+                    using (SaveFileDialog dialog = new SaveFileDialog { Filter = Formats, FileName = arg("name") })
+                        if (dialog.ShowDialog(this) == DialogResult.OK) vault.Export(client, doc, dialog.FileName);
+                    return null;
+                case "delete": vault.DeleteDocument(client, doc); return null;
+                default: throw new ArgumentException("Unknown request.");
+            }
+        }
+    }
 }
