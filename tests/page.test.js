@@ -48,7 +48,7 @@ async function load(vault) {
     window.URL.createObjectURL = blob => { blobs.push(blob); return "blob:" + blobs.length; };
     window.URL.revokeObjectURL = () => {};
   } });
-  const page = { document: dom.window.document, window: dom.window, data, requests, blobs };
+  const page = { document: dom.window.document, window: dom.window, requests, blobs };
   await settle();
   return page;
 }
