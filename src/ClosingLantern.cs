@@ -32,8 +32,8 @@ namespace ClosingLantern {
         /// Byte limits: 8 MiB of workspace JSON, 20 MiB per document and 8 KiB per sealed header;
         /// MaxCount is the number of documents allowed per profile.
         /// </summary>
-        const int MiB = 1048576, MaxState = 8388608, MaxDoc = 20971520, MaxHeader = 8192, MaxCount = 100;
-        const long MaxTotal = 262144000;
+        const int MiB = 1048576, MaxState = 8 * MiB, MaxDoc = 20 * MiB, MaxHeader = 8192, MaxCount = 100;
+        const long MaxTotal = 250L * MiB;
         readonly string root, folder, profile, current, backup;
         /// <summary>
         /// True when the last ReadCurrent returned workspace.bak because workspace.bin was missing
