@@ -173,8 +173,8 @@ namespace ClosingLantern {
         /// </summary>
         static void Validate(string json) {
             if (string.IsNullOrWhiteSpace(json) || json.Length > MaxState || Utf8.GetByteCount(json) > MaxState) throw new InvalidDataException("Invalid workspace size.");
-            JavaScriptSerializer json2 = new JavaScriptSerializer { MaxJsonLength = MaxState, RecursionLimit = 64 };
-            try { if (!(json2.DeserializeObject(json) is IDictionary<string, object>)) throw new InvalidDataException("A workspace object is required."); }
+            JavaScriptSerializer serializer = new JavaScriptSerializer { MaxJsonLength = MaxState, RecursionLimit = 64 };
+            try { if (!(serializer.DeserializeObject(json) is IDictionary<string, object>)) throw new InvalidDataException("A workspace object is required."); }
             catch (ArgumentException error) { throw new InvalidDataException("Invalid workspace.", error); }
             catch (InvalidOperationException error) { throw new InvalidDataException("Invalid workspace.", error); }
         }
@@ -199,8 +199,8 @@ namespace ClosingLantern {
         internal string Load() { using (Gate()) return ReadCurrent(); }
         internal void Save(string json) {
             Validate(json);
-            byte[] plain = Utf8.GetBytes(json), sealed2;
-            try { sealed2 = Encrypt("workspace", plain); } finally { Array.Clear(plain, 0, plain.Length); }
+            byte[] plain = Utf8.GetBytes(json), sealedState;
+            try { sealedState = Encrypt("workspace", plain); } finally { Array.Clear(plain, 0, plain.Length); }
             using (Gate()) {
                 // Normally the old workspace.bin becomes workspace.bak. After a recovery, the
                 // damaged current file is overwritten without becoming the backup, so the good
@@ -208,8 +208,8 @@ namespace ClosingLantern {
                 // damaged current file with no backup makes ReadCurrent throw, so nothing is
                 // written.
                 bool bootstrap = ReadCurrent() == null;
-                Commit(current, (Recovered || bootstrap) ? null : backup, sealed2);
-                if (bootstrap) Commit(backup, null, sealed2);
+                Commit(current, (Recovered || bootstrap) ? null : backup, sealedState);
+                if (bootstrap) Commit(backup, null, sealedState);
                 Recovered = false;
             }
         }
@@ -281,11 +281,11 @@ namespace ClosingLantern {
                 CheckFormat(name, plain); content = Encrypt("document/" + clientId + "/" + id, plain);
             } finally { Array.Clear(plain, 0, plain.Length); }
             byte[] header;
-            using (MemoryStream headerMs = new MemoryStream()) using (BinaryWriter writer = new BinaryWriter(headerMs, Utf8)) {
+            using (MemoryStream headerStream = new MemoryStream()) using (BinaryWriter writer = new BinaryWriter(headerStream, Utf8)) {
                 // Header layout, which ReadDocument reads in the same order: client id, name,
                 // timestamp, plain size as Int64, sealed content length as Int32.
                 writer.Write(clientId); writer.Write(name); writer.Write(info.addedAt); writer.Write(info.size); writer.Write(content.Length);
-                writer.Flush(); header = Encrypt("header/" + id, headerMs.ToArray());
+                writer.Flush(); header = Encrypt("header/" + id, headerStream.ToArray());
             }
             using (Gate()) {
                 Documents(4 + header.Length + content.Length);
