@@ -215,7 +215,7 @@ namespace ClosingLantern {
         }
         // Each id and document has independently sealed metadata; document
         // content is decrypted only for a bound request.
-        static void Client(string id) {
+        static void CheckClient(string id) {
             // Null or anything other than 1 to 80 ASCII letters, digits, underscores or hyphens
             // throws.
             if (id == null || !Regex.IsMatch(id, @"\A[A-Za-z0-9_-]{1,80}\z")) throw new ArgumentException("Invalid client.");
@@ -259,7 +259,7 @@ namespace ClosingLantern {
             return files;
         }
         internal DocumentInfo Import(string clientId, string userChosenPath) {
-            Client(clientId);
+            CheckClient(clientId);
             string source = UserFile(userChosenPath), name = Path.GetFileName(source);
             byte[] plain = ReadBounded(source, MaxDoc);
             return ImportBytes(new DocumentInfo { id = Guid.NewGuid().ToString("N"), clientId = clientId, name = name,
@@ -273,7 +273,7 @@ namespace ClosingLantern {
             string id = info.id, clientId = info.clientId, name = info.name;
             byte[] content;
             try {
-                Client(clientId); DocumentPath(id);
+                CheckClient(clientId); DocumentPath(id);
                 if (info.size != plain.Length || plain.Length < 1 || plain.Length > MaxDoc) throw new InvalidDataException();
                 DateTime.ParseExact(info.addedAt, "o", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind);
                 // Binding the content seal to both client and id means only the owner named in the
@@ -313,7 +313,7 @@ namespace ClosingLantern {
                 if (size < 1 || size > MaxHeader || stream.Length > MaxDoc + 65536) throw new InvalidDataException("Invalid document header.");
                 byte[] headerBytes = Decrypt("header/" + id, reader.ReadBytes(size));
                 using (BinaryReader header = new BinaryReader(new MemoryStream(headerBytes), Utf8)) {
-                    string owner = header.ReadString(); Client(owner);
+                    string owner = header.ReadString(); CheckClient(owner);
                     if (owner != clientId && (content || clientId != null)) return null;
                     DocumentInfo info = new DocumentInfo { id = id, clientId = owner, name = header.ReadString(), addedAt = header.ReadString(), size = header.ReadInt64() };
                     int encrypted = header.ReadInt32();
@@ -333,7 +333,7 @@ namespace ClosingLantern {
         /// timestamps.
         /// </summary>
         internal DocumentInfo[] ListDocuments(string clientId) {
-            Client(clientId); List<DocumentInfo> result = new List<DocumentInfo>();
+            CheckClient(clientId); List<DocumentInfo> result = new List<DocumentInfo>();
             using (Gate()) foreach (string file in Documents(0)) {
                 byte[] unused; DocumentInfo info = ReadDocument(clientId, Path.GetFileNameWithoutExtension(file), false, out unused);
                 if (info != null) result.Add(info);
@@ -355,7 +355,7 @@ namespace ClosingLantern {
         /// zeroed after Base64 encoding.
         /// </summary>
         internal string ProtectedRead(string clientId, string id) {
-            Client(clientId);
+            CheckClient(clientId);
             using (Gate()) {
                 byte[] plain; if (ReadDocument(clientId, id, true, out plain) == null) throw new FileNotFoundException();
                 try { return Convert.ToBase64String(plain); } finally { Array.Clear(plain, 0, plain.Length); }
@@ -367,7 +367,7 @@ namespace ClosingLantern {
         /// overwrites an existing file.
         /// </summary>
         internal void Export(string clientId, string id, string userChosenPath) {
-            Client(clientId);
+            CheckClient(clientId);
             string target = UserFile(userChosenPath); byte[] plain = null;
             try {
                 using (Gate()) if (ReadDocument(clientId, id, true, out plain) == null) throw new FileNotFoundException("Document unavailable.");
@@ -381,7 +381,7 @@ namespace ClosingLantern {
         /// The header is read first, so an id owned by another client throws as if it were missing.
         /// </summary>
         internal void DeleteDocument(string clientId, string id) {
-            Client(clientId);
+            CheckClient(clientId);
             using (Gate()) { byte[] unused; if (ReadDocument(clientId, id, false, out unused) == null) throw new FileNotFoundException("Document unavailable."); File.Delete(DocumentPath(id)); }
         }
     }
