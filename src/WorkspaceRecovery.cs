@@ -7,8 +7,8 @@ using System.IO;
 namespace ClosingLantern {
     internal static class WorkspaceRecovery {
         static string Flag(string root) { return Path.Combine(root, "local", "recovery.pending"); }
-        internal static bool Pending(string root, string name, Vault opened) {
-            if (name != "local") return false;
+        internal static bool Pending(string root, string profile, Vault opened) {
+            if (profile != "local") return false;
             string flag = Flag(root);
             // Recovered reflects the vault's last read, so Pending must follow Load.
             if (opened.Recovered && !File.Exists(flag))
