@@ -184,7 +184,7 @@ namespace ClosingLantern {
             finally { Array.Clear(bytes, 0, bytes.Length); }
         }
         /// <summary>
-        /// Traces: with both files missing it returns null. With the current file damaged and a
+        /// With both files missing it returns null. With the current file damaged and a
         /// valid backup, it returns the backup and sets Recovered. With the current file damaged
         /// and no backup, it rethrows. A missing current file with a backup present also counts as
         /// recovered. Errors other than InvalidDataException never trigger the fallback.

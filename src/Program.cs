@@ -16,7 +16,7 @@ namespace ClosingLantern
 {
     static class Program
     {
-        internal const string Version = @"0.2.0";
+        internal const string Version = "0.2.0";
 
         [STAThread]
         static void Main()
